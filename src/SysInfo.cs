@@ -15,7 +15,7 @@ using System.Text;
 
 namespace iedigest
 {
-    partial class sysinfo
+    partial class DumpSysInfo
     {
 
         // file version information https://msdn.microsoft.com/de-de/library/windows/desktop/ms724429(v=vs.85).aspx
@@ -113,7 +113,7 @@ namespace iedigest
             return false;
         };
 
-        public sysinfo()
+        public DumpSysInfo()
         {
             GetSystemSettings();
         }
@@ -512,8 +512,34 @@ namespace iedigest
             return res;
         }
 
+        // read the file version string through the version API; "" when the file has no version resource
+        public unsafe static string GetFileVersion(string FileName)
+        {
+            uint handle, len;
+            int size = GetFileVersionInfoSizeExW(FILE_VER_GET_NEUTRAL, FileName, out handle);
+            if (size <= 0)
+            {
+                return "";
+            }
+            byte[] data = new byte[size];
+            short* translation;
+            IntPtr version;
+            if (!GetFileVersionInfoExW((int)FILE_VER_GET_NEUTRAL, FileName, 0, size, data)
+                || !VerQueryValue(data, @"\VarFileInfo\Translation", out translation, out len) || len < 4)
+            {
+                return "";
+            }
+            // the first translation entry holds the language and the code page, for example 040904B0
+            string subBlock = @"\StringFileInfo\" + translation[0].ToString("X4") + translation[1].ToString("X4") + @"\FileVersion";
+            if (!VerQueryValue(data, subBlock, out version, out len))
+            {
+                return "";
+            }
+            return Marshal.PtrToStringAnsi(version);
+        }
+
         // check whether the company name starts with Microsoft
-        private Boolean CheckFor3rdParty(String ProductName)
+        public static Boolean CheckFor3rdParty(String ProductName)
         {
             Boolean res = true;
             // Throws on a null company name, which the caller turns into a "n/a" entry.
