@@ -55,10 +55,9 @@ namespace iedigest
 		/// SkipKnownDifferences is set.
 		/// </summary>
 		public static ArrayList RegistryCompareExludeList = new ArrayList(new RegistryKeyStruct[] {
-			new RegistryKeyStruct("HKEY_CURRENT_USER", @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\5.0"),
 			new RegistryKeyStruct("HKEY_CURRENT_USER", @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\Wpad"),
 			new RegistryKeyStruct("HKEY_CURRENT_USER", @"Software\Microsoft\Internet Explorer\Main\WindowsSearch"),
-			new RegistryKeyStruct("HKEY_LOCAL_MACHINE", @"SOFTWARE\Microsoft\Internet Explorer\Setup")
+			new RegistryKeyStruct("HKEY_LOCAL_MACHINE", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Internet Settings\5.0")
 		});
 
 		/// <summary>

@@ -4,9 +4,13 @@ namespace iedigest
 	using System.ComponentModel;
 	using System.IO;
 	using System.Reflection;
+	using System.Threading;
+	using System.Windows.Forms;
+	using System.Xml;
 
 	/// <summary>
-	/// The command-line start: with no arguments it writes the report into the current folder.
+	/// The command-line start: with no arguments it writes the report into the current folder, with
+	/// two report files it writes the difference report of the two there.
 	/// </summary>
 	public static class Program
 	{
@@ -28,7 +32,11 @@ namespace iedigest
 			{
 				return CreateReport();
 			}
-			Console.Error.WriteLine("usage: iedigest");
+			if (args.Length == 2)
+			{
+				return CompareReports(args[0], args[1]);
+			}
+			Console.Error.WriteLine("usage: iedigest [report1.XML report2.XML]");
 			return 1;
 		}
 
@@ -58,6 +66,46 @@ namespace iedigest
 				return 1;
 			}
 			Console.WriteLine("Report written to " + Report.Path + Report.FileName.Replace(".HTML", ".XML") + " and " + Globals.CurrentReportFileName);
+			return 0;
+		}
+
+		private static int CompareReports(string Report1, string Report2)
+		{
+			XmlDocument XMLRef1 = new XmlDocument();
+			XmlDocument XMLRef2 = new XmlDocument();
+			XMLRef1.Load(Report1);
+			XMLRef2.Load(Report2);
+			Globals.System1XMLSource = Path.GetFullPath(Report1);
+			Globals.System2XMLSource = Path.GetFullPath(Report2);
+
+			// Compare hands its results on in RunWorkerCompleted; with this context the worker
+			// raises it on this thread, inside DoEvents, so the loop below ends only after every
+			// completion handler has run.
+			SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+			BackgroundWorker CompareWorker = new BackgroundWorker();
+			Compare CompareReport = new Compare(CompareWorker);
+			CompareReport.IsCmdProcess = true;
+			CompareReport.Path = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;
+			CompareReport.FileName = "IEDigest_Compare" + Globals.CurrentReportTime + ".XML";
+			CompareReport.Start(XMLRef1, XMLRef2);
+			bool Completed = false;
+			CompareWorker.RunWorkerCompleted += delegate { Completed = true; };
+			while (CompareWorker.IsBusy)
+			{
+				Application.DoEvents();
+				Thread.Sleep(50);
+			}
+
+			if (!Completed)
+			{
+				return 1;
+			}
+			if (CompareReport.CompareResult.XMLSaveError)
+			{
+				Console.Error.WriteLine("The difference report could not be saved in " + CompareReport.Path);
+				return 1;
+			}
+			Console.WriteLine("Difference report written to " + CompareReport.Path + CompareReport.FileName);
 			return 0;
 		}
 	}

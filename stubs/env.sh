@@ -7,7 +7,7 @@ trap 'rm -rf "$IEDIGEST_RUN"' EXIT
 mkdir -p "$IEDIGEST_RUN/home/.mono/registry"
 cp -r "$STUBS/registry/CurrentUser" "$IEDIGEST_RUN/home/.mono/registry/"
 cp -r "$STUBS/registry/LocalMachine" "$STUBS/registry/ClassesRoot" "$IEDIGEST_RUN/"
-export HOME="$IEDIGEST_RUN/home" MONO_REGISTRY_PATH="$IEDIGEST_RUN"
+export HOME="$IEDIGEST_RUN/home" MONO_REGISTRY_PATH="$IEDIGEST_RUN" TMPDIR="$IEDIGEST_RUN"
 export PATH="$STUBS:$PATH"
 mkdir -p "$STUBS/lib"
 for lib in kernel32 psapi version; do
