@@ -116,5 +116,20 @@ namespace iedigest.Tests
 			Assert.Equal(new[] { "-", "new" }, values.Cast<XmlNode>().Select(n => n.InnerText));
 			Assert.Equal("-", values[0].Attributes["Type"].Value);
 		}
+
+		[Fact]
+		public void ADifferenceReportThatCannotBeSavedEndsWithAnError()
+		{
+			string current = Directory.GetCurrentDirectory();
+			Directory.SetCurrentDirectory("/proc");
+			try
+			{
+				Assert.Equal(1, Program.Main(new[] { fixture.Report1, fixture.Report2 }));
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(current);
+			}
+		}
 	}
 }

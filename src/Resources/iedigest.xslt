@@ -38,7 +38,7 @@
     <div>
       <b><xsl:value-of select="@Name" /></b>
       <xsl:if test="@Type"> (<xsl:value-of select="@Type" />)</xsl:if>
-      <xsl:if test="text()"> = <xsl:value-of select="text()" /></xsl:if>
+      <xsl:if test="normalize-space(text())"> = <xsl:value-of select="text()" /></xsl:if>
       <xsl:apply-templates select="*" mode="detail" />
     </div>
   </xsl:template>
