@@ -949,10 +949,8 @@ namespace iedigest
                 }
             }
 
-            // When the key does not exist, the incoming Name is returned unchanged, which is null
-            // only if the caller passed null; otherwise the value name itself comes back and looks
-            // like a non-null value.
-            return Name;
+            // A key that does not exist has no value, whatever the Name.
+            return (tmp != null) ? Name : null;
         }
     }
 }

@@ -25,6 +25,7 @@ namespace iedigest.Tests
 			Assert.Equal(@"C:\Windows\System32\ieframe.dll", info.ReadRegistry(@"HKCR\TypeLib\{EAB22AC0-30C1-11CF-A7EB-0000C05BAE0B}\1.1\0\win32", ""));
 			Assert.Equal("found", info.ReadRegistry(@"HKLM\SOFTWARE\Microsoft\Internet Explorer", null));
 			Assert.Null(info.ReadRegistry(@"HKLM\SOFTWARE\NoSuchKey", null));
+			Assert.Null(info.ReadRegistry(@"HKLM\SOFTWARE\NoSuchKey", "Path"));
 			Assert.Null(info.ReadRegistry(@"HKLM\SOFTWARE\Microsoft\Internet Explorer", "NoSuchValue"));
 			Assert.Null(info.ReadRegistry(@"HKEY_USERS\.DEFAULT", "Search Page"));
 		}
@@ -52,11 +53,11 @@ namespace iedigest.Tests
 		public void WarningsForEnhancedSecurityAndAMissingBrowserPath()
 		{
 			RegistryKey zoneMap = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap", true);
-			RegistryKey appPath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\IEXPLORE.EXE", true);
+			const string AppPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\IEXPLORE.EXE";
 			try
 			{
 				zoneMap.SetValue("IEHarden", 1);
-				appPath.DeleteValue("Path");
+				Registry.LocalMachine.DeleteSubKeyTree(AppPath);
 				DumpSysInfo.SystemWarning[] warnings = new DumpSysInfo().GetSystemWarnings().Cast<DumpSysInfo.SystemWarning>().ToArray();
 				Assert.Contains(warnings, w => w.Description == "IE Enhanced Security Configuration is active" && w.Value == "1");
 				Assert.True(Globals.IEHarden);
@@ -65,7 +66,11 @@ namespace iedigest.Tests
 			finally
 			{
 				zoneMap.SetValue("IEHarden", 0);
-				appPath.SetValue("Path", @"C:\Program Files\Internet Explorer;");
+				using (RegistryKey appPath = Registry.LocalMachine.CreateSubKey(AppPath))
+				{
+					appPath.SetValue("", @"C:\Program Files\Internet Explorer\IEXPLORE.EXE");
+					appPath.SetValue("Path", @"C:\Program Files\Internet Explorer;");
+				}
 				Globals.IEHarden = false;
 			}
 		}
