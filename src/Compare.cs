@@ -236,6 +236,7 @@ namespace iedigest
 
 
             XmlCmpOutput.Load(ResourceSteam); //XML for the compare results/xml
+            ResourceSteam.Close();
 			/*
 			 *  Add DatacollectorTag
 			 * */
@@ -315,7 +316,7 @@ namespace iedigest
 										// Each side gets a "-" placeholder for any value that only
 										// the other side has, so both sides list the same value
 										// names.
-										if (Ref2Node.SelectSingleNode(MyNode.Name + "[contains(@Name,'" + MyNode.Attributes[0].InnerText + "')]") == null) {
+										if (Ref2Node.SelectSingleNode(MyNode.Name + "[@Name=" + XPathLiteral(MyNode.Attributes[0].InnerText) + "]") == null) {
 												XmlNode NewXmlNode = XmlCmpOutput.CreateElement(MyNode.Name);
 												NewXmlNode.Attributes.Append(XmlCmpOutput.CreateAttribute("Name")).InnerText = MyNode.Attributes[0].InnerText;
 												NewXmlNode.Attributes.Append(XmlCmpOutput.CreateAttribute("Type")).InnerText = "-";
@@ -324,7 +325,7 @@ namespace iedigest
 										}
 								}
 								foreach (XmlNode MyNode in Ref2Node.ChildNodes) {
-									if (Ref1Node.SelectSingleNode(MyNode.Name + "[contains(@Name,'" + MyNode.Attributes[0].InnerText + "')]") == null) {
+									if (Ref1Node.SelectSingleNode(MyNode.Name + "[@Name=" + XPathLiteral(MyNode.Attributes[0].InnerText) + "]") == null) {
 										XmlNode NewXmlNode = XmlCmpOutput.CreateElement(MyNode.Name);
 										NewXmlNode.Attributes.Append(XmlCmpOutput.CreateAttribute("Name")).InnerText = MyNode.Attributes[0].InnerText;
 										NewXmlNode.Attributes.Append(XmlCmpOutput.CreateAttribute("Type")).InnerText = "-";
@@ -341,23 +342,22 @@ namespace iedigest
 								}
 								// Each value is cloned, the clone is appended at the end, and then
 								// the first match is removed, in sorted order. This leaves both
-								// keys ordered by name. The lookup uses contains(), so a name that
-								// is a substring of another can pick the wrong node.
+								// keys ordered by name.
 								if (NodeSort.Count>1) {
 									NodeSort.Sort();
 									foreach (string RegValueString in NodeSort) {
-										XmlNode MyNode = Ref1Node.SelectSingleNode("RegValue[contains(@Name,'" + RegValueString +"')]");
+										XmlNode MyNode = Ref1Node.SelectSingleNode("RegValue[@Name=" + XPathLiteral(RegValueString) + "]");
 										XmlNode MyNode2 = MyNode.Clone();
 										MyNode = null;
 										Ref1Node.AppendChild(MyNode2);
-										MyNode = Ref1Node.SelectSingleNode("RegValue[contains(@Name,'" + RegValueString +"')]");
+										MyNode = Ref1Node.SelectSingleNode("RegValue[@Name=" + XPathLiteral(RegValueString) + "]");
 										Ref1Node.RemoveChild(MyNode);
 										
-										MyNode = Ref2Node.SelectSingleNode("RegValue[contains(@Name,'" + RegValueString +"')]");
+										MyNode = Ref2Node.SelectSingleNode("RegValue[@Name=" + XPathLiteral(RegValueString) + "]");
 										XmlNode MyNode3 = MyNode.Clone();
 										MyNode = null;
 										Ref2Node.AppendChild(MyNode3);
-										MyNode = Ref2Node.SelectSingleNode("RegValue[contains(@Name,'" + RegValueString +"')]");
+										MyNode = Ref2Node.SelectSingleNode("RegValue[@Name=" + XPathLiteral(RegValueString) + "]");
 										Ref2Node.RemoveChild(MyNode);
 									}
 								}
@@ -436,9 +436,15 @@ namespace iedigest
 				while (( readCount = ResourceSteam.Read(byteinfo, 0, byteinfo.Length)) > 0) {
 					XSLWriter.Write(byteinfo,0,readCount);
 				}
-			} finally { XSLWriter.Close();}
+			} finally { XSLWriter.Close(); ResourceSteam.Close();}
             //Create xslt file
             e.Result = true;
+		}
+		/// <summary>
+		/// The text as an XPath literal: in apostrophes, or in quotes where it holds an apostrophe.
+		/// </summary>
+		private static string XPathLiteral(string Text) {
+			return Text.Contains("'") ? "\"" + Text + "\"" : "'" + Text + "'";
 		}
 		private System.Xml.XmlNode XmlCreateDataCollector(String CollectorName, String CollectorFirstNodeName) {
 			// This trimmed name is not used. Only an empty Data element is created.
@@ -530,19 +536,20 @@ namespace iedigest
 		}
 		private void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-            // A false result means the report could not be saved. An exception on the worker would
-            // leave Result unreadable here.
+            // An exception on the worker stays in e.Error for the worker's owner, and nothing is
+            // opened. A false result means the report could not be saved.
+            if (e.Error != null) return;
             if ((bool)e.Result == false)
             {
                 CompareResult.XMLSaveError = true;
                 return;
             }
-			// The saved report file is passed as the argument to the configured process, started
-			// through the shell.
+			// The saved report file is passed, in quotes, as the argument to the configured process,
+			// started through the shell.
 			System.Diagnostics.Process Proc = new System.Diagnostics.Process();
 			ProcessStartInfo Info = new ProcessStartInfo
 			{
-                Arguments = Path + FileName,
+                Arguments = "\"" + Path + FileName + "\"",
                 FileName = Program.ProcessName,
 				UseShellExecute = true
 			};

@@ -42,6 +42,7 @@ namespace iedigest
             const string TEMPLATE_RESOURCE_NAME = @"iedigest.Resources.gpreport.xml";
             Stream template = Assembly.GetExecutingAssembly().GetManifestResourceStream(TEMPLATE_RESOURCE_NAME);
             XmlGPReport.Load(template);
+            template.Close();
 
             XMLDataCollectors = XmlGPReport.SelectSingleNode(@"//DataCollectors");
             // The report is written under the RegDump node of the first DataCollector in the
@@ -66,6 +67,7 @@ namespace iedigest
             const string TEMPLATE_RESOURCE_NAME = @"iedigest.Resources.gpreportTemplate.xml";
             Stream template = Assembly.GetExecutingAssembly().GetManifestResourceStream(TEMPLATE_RESOURCE_NAME);
             xmlTemplate.Load(template);
+            template.Close();
 
             //Get the list
             xmlNodeList = xmlTemplate.SelectNodes(@"//Regkey");
@@ -135,7 +137,10 @@ namespace iedigest
                             if (subRegistryKey.GetValue(xmlChildNode.Attributes[0].Value) != null)
                             {
                                 #region Create Node
-                                xmlValueData = subRegistryKey.GetValue(xmlChildNode.Attributes[0].Value).ToString();
+                                // A multi-string value gives its strings joined by ";", a binary
+                                // value its bytes in hex.
+                                object xmlValue = subRegistryKey.GetValue(xmlChildNode.Attributes[0].Value);
+                                xmlValueData = (xmlValue is string[]) ? string.Join(";", (string[])xmlValue) : (xmlValue is byte[]) ? BitConverter.ToString((byte[])xmlValue).Replace("-", " ").ToLower() : xmlValue.ToString();
                                 xmlValueName = xmlChildNode.Attributes[0].Value.ToString();
                                 xmlDisplayName = xmlChildNode.Attributes[2].Value.ToString();
 
@@ -151,6 +156,7 @@ namespace iedigest
                                 #endregion
                             }
                         }
+                        subRegistryKey.Close();
                     }
                 }
             }
@@ -186,6 +192,7 @@ namespace iedigest
             finally
             {
                 writeStream.Close();
+                xsltStream.Close();
             }
             return true;
         }

@@ -48,6 +48,7 @@ namespace iedigest
             string MainXMLFile = "iedigest.Resources.main.xml";
             Stream xmlResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(MainXMLFile);
             XmlDoc.Load(xmlResourceStream);
+            xmlResourceStream.Close();
 
             //Add the Version info attribute
             XmlDoc.SelectSingleNode("//IEDigest").Attributes.Append(XmlDoc.CreateAttribute("Version")).InnerText = Program.AppVersion;
@@ -421,6 +422,7 @@ namespace iedigest
             // Subkey names are read before the values are dumped; the recursion then builds each
             // child path as parent\child.
             subKeyNames = curKey.GetSubKeyNames();
+            curKey.Close();
 
             //get values in this key
             DumpValues(RegBaseKey , RegKey);
@@ -550,6 +552,7 @@ namespace iedigest
                 RegKeyValue.Attributes.Append(XmlDoc.CreateAttribute("Type")).InnerText = RegistryType;
                 RegKeyValue.InnerText = RegistryValue;
             }
+            curKey.Close();
         }
     }
 }

@@ -32,6 +32,7 @@ namespace iedigest
 
             XmlDocument DocObj = new XmlDocument();
             DocObj.Load(xmlResourceStream);
+            xmlResourceStream.Close();
             foreach (XmlNode curNode in DocObj.SelectNodes("//key"))
             {
                 // The parent element's name is used as the base key name, for example a key inside
@@ -70,20 +71,22 @@ namespace iedigest
                             string CurAddonClsid = subkeyNames[i]; 
                             // A TreatAs redirect replaces the CLSID. The 64-bit view is checked
                             // first and the Wow6432Node view only when that fails; only one level
-                            // of redirect is followed.
+                            // of redirect is followed. A TreatAs key without a default value
+                            // leaves the CLSID as it is.
                             RegistryKey CurKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT" , @"CLSID\" + CurAddonClsid + @"\TreatAs");
 
                             if(CurKey != null){
-                                CurAddonClsid = CurKey.GetValue("").ToString();
+                                CurAddonClsid = CurKey.GetValue("", CurAddonClsid).ToString();
                             }
                             else
                             {
                                 CurKey = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"Wow6432Node\CLSID\" + CurAddonClsid + @"\TreatAs");
 
                                 if(CurKey != null){
-                                    CurAddonClsid = CurKey.GetValue("").ToString();
+                                    CurAddonClsid = CurKey.GetValue("", CurAddonClsid).ToString();
                                 }
                             }
+                            if (CurKey != null) CurKey.Close();
 
                             string AddOnName = "(value not set)";
                             string FilePath = "(failed)";
@@ -138,6 +141,7 @@ namespace iedigest
                                         FilePath = LocalServerDLL.GetValue("").ToString();
                                         isAssembly = true;
                                     }                                    
+                                    if (LocalServerDLL != null) LocalServerDLL.Close();
                                 }
 
                                 // Handle ByPass Classes
@@ -155,9 +159,9 @@ namespace iedigest
                                             FullName = MainDLL.GetValue("Assembly").ToString();
                                             string GetName;
                                             // Keeps the text before the first comma of the
-                                            // assembly's full name. A value with no comma makes
-                                            // IndexOf return -1, and Substring then throws.
-                                            GetName = FullName.Substring(0, FullName.IndexOf(','));
+                                            // assembly's full name, or the whole value where it
+                                            // has no comma.
+                                            GetName = (FullName.IndexOf(',') < 0) ? FullName : FullName.Substring(0, FullName.IndexOf(','));
                                             
 
                                             AddOnName = GetName;
@@ -202,15 +206,14 @@ namespace iedigest
                                     {
                                         try
                                         {
-                                            FileVersion = FileVersionInfo.GetVersionInfo(FilePath).FileVersion;
+                                            FileVersion = FileVersionInfo.GetVersionInfo(FilePath).FileVersion ?? "";
                                         }
                                         catch
                                         {
                                             FileVersion = "failed";
                                         }
                                     }
-                                    // FileVersion must not be null here; a version resource
-                                    // without a version string would throw during filtering.
+                                    // A file without a version string gives an empty version.
                                     FileVersion = new string(Array.FindAll<char>(FileVersion.ToCharArray(), Globals.isValidXML));
                                     XMLFileAttribute.InnerText = FileVersion;
                     
@@ -226,7 +229,7 @@ namespace iedigest
                                 
                                 string FileCompanyName;
                                 try {
-                                    FileCompanyName = FileVersionInfo.GetVersionInfo(FilePath).CompanyName;
+                                    FileCompanyName = FileVersionInfo.GetVersionInfo(FilePath).CompanyName ?? "";
                                 }
                                 catch{
                                     FileCompanyName = "failed";
@@ -249,10 +252,13 @@ namespace iedigest
                                 }
 
                                 XMLTemp.Attributes.Append(MainXmlDoc.CreateAttribute("isMicrosoft")).InnerText = isMicrosoft;
-                                
+                                if (MainDLL != null) MainDLL.Close();
+                                AddOnClassKey.Close();
+                                if (MainDLL64 != null) MainDLL64.Close();
                             }
 
                         }
+                        ExtStatKey.Close();
                     }
                 }
             }

@@ -46,6 +46,7 @@ namespace iedigest
             Stream regKeys = Assembly.GetExecutingAssembly().GetManifestResourceStream(RegKeyResource);
             XmlDocument MyDoc = new XmlDocument();
             MyDoc.Load(regKeys);
+            regKeys.Close();
             
             //search for policy setting paths 
             XMLPolicies = MainXmlDoc.SelectSingleNode("//Policies");
@@ -116,7 +117,10 @@ namespace iedigest
                             {
 
 
-                                RegValue = regKey.GetValue(regkeyValue.Attributes[0].Value).ToString();
+                                // A multi-string value gives its strings joined by ";", a binary
+                                // value its bytes in hex.
+                                object Data = regKey.GetValue(regkeyValue.Attributes[0].Value);
+                                RegValue = (Data is string[]) ? string.Join(";", (string[])Data) : (Data is byte[]) ? BitConverter.ToString((byte[])Data).Replace("-", " ").ToLower() : Data.ToString();
                                 RegValueName = regkeyValue.Attributes[0].Value.ToString();
                                 
                                 RegKey = regkeyValue.Attributes[2].Value.ToString();
@@ -137,6 +141,7 @@ namespace iedigest
                                 TempList.Add(RegKey);
                             }
                         }
+                        regKey.Close();
                     }
                 }
             }

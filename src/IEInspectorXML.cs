@@ -92,6 +92,7 @@ namespace iedigest
 
             XmlDocument XFragments = new XmlDocument();
             XFragments.Load(ResourceStreamPointer);
+            ResourceStreamPointer.Close();
 
             // Each key element is sorted by its grandparent. Its parent element's name becomes the
             // base key and its text becomes the key path. Keys whose grandparent is neither
@@ -144,13 +145,14 @@ namespace iedigest
 			{
 				// Path and FileName are joined with no separator, so Path must already end in a
 				// backslash.
-				StreamWriter RegWriter = File.CreateText(Path + FileName);
 				// The header line plus the added CRLF leaves a blank line before the first key
 				// section, the layout regedit expects in a version 5 file.
-				RegWriter.WriteLine("Windows Registry Editor Version 5.00" + CRLF);
-				RegWriter.Write(Registry.ToString());
-				RegWriter.WriteLine(CRLF);
-				RegWriter.Close();
+				using (StreamWriter RegWriter = File.CreateText(Path + FileName))
+				{
+					RegWriter.WriteLine("Windows Registry Editor Version 5.00" + CRLF);
+					RegWriter.Write(Registry.ToString());
+					RegWriter.WriteLine(CRLF);
+				}
 			}
 			catch
 			{
@@ -173,6 +175,7 @@ namespace iedigest
 			RegistryKey OpenedKey = Globals.CreateBaseKey(RegBaseKey, RegKey);
 			if (OpenedKey == null) return;
 			string[] SubKeyNames = OpenedKey.GetSubKeyNames();
+			OpenedKey.Close();
 			// The values of a parent key are written before its subkeys, so every section in the
 			// file comes after the section of its parent.
 			DumpValues(RegBaseKey, RegKey);
@@ -318,10 +321,13 @@ namespace iedigest
 						}
 						if (ValueData.Length > 0) ValueData = ValueData.Remove(ValueData.Length - 1);
 						break;
-					// For an unknown kind the type prefix is set, but the data stays the text read
-					// above and is not converted to hex.
+					// A value of no kind or an unknown kind is written as hex(0): with its bytes, where
+					// the registry gives them, on one line.
+					case "None":
 					case "Unknown":
 						ValueType = "hex(0):";
+						BinaryValue = OpenedKey.GetValue(ValueNames[i]) as byte[];
+						ValueData = (BinaryValue == null) ? "" : BitConverter.ToString(BinaryValue).Replace("-", ",").ToLower();
 						break;
 					default:
 						break;
@@ -329,6 +335,7 @@ namespace iedigest
 				if (ValueName != "@") ValueName = "\"" + ValueName + "\"";
 				Registry.Append(ValueName + "=" + ValueType + ValueData + CRLF);
 			}
+			OpenedKey.Close();
 			Registry.Append(CRLF);
 		}
 	}

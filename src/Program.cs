@@ -89,7 +89,8 @@ namespace iedigest
 			CompareReport.FileName = "IEDigest_Compare" + Globals.CurrentReportTime + ".XML";
 			CompareReport.Start(XMLRef1, XMLRef2);
 			bool Completed = false;
-			CompareWorker.RunWorkerCompleted += delegate { Completed = true; };
+			Exception CompareError = null;
+			CompareWorker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e) { Completed = true; CompareError = e.Error; };
 			while (CompareWorker.IsBusy)
 			{
 				Application.DoEvents();
@@ -98,6 +99,11 @@ namespace iedigest
 
 			if (!Completed)
 			{
+				return 1;
+			}
+			if (CompareError != null)
+			{
+				Console.Error.WriteLine("The compare failed: " + CompareError.Message);
 				return 1;
 			}
 			if (CompareReport.CompareResult.XMLSaveError)

@@ -50,6 +50,9 @@ namespace iedigest
         [DllImport("kernel32")]
         public static extern IntPtr OpenProcess(uint dwDesiredAccess, bool bInheritHandle, uint dwProcessId);
 
+        [DllImport("kernel32")]
+        public static extern bool CloseHandle(IntPtr hObject);
+
         // access proxy informations https://msdn.microsoft.com/en-us/library/windows/desktop/aa384007%28v=vs.85%29.aspx
         [DllImport("jsproxy.dll", SetLastError = true, CharSet = CharSet.Ansi)]
         static extern bool InternetInitializeAutoProxyDll(int dwReserved, string lpszDownloadedTempFile, string lpszMime, Object lpAutoProxyCallbacks, Object lpAutoProxyScriptBuffer);
@@ -213,6 +216,7 @@ namespace iedigest
             {
                    res.Add(new SystemWarning(key, name, value, "Found more than 5 security zones in HKCU"));
             }
+            subKey.Close();
             key = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\Zones";
             rootKey = Registry.LocalMachine;
             subKey = rootKey.OpenSubKey(key);
@@ -220,6 +224,7 @@ namespace iedigest
             {
                 res.Add(new SystemWarning(key, name, value, "Found more than 5 security zones in HKLM"));
             }
+            subKey.Close();
 
         // IE Path exists?
         key = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\IEXPLORE.EXE";
@@ -288,6 +293,7 @@ namespace iedigest
 
             // Throws if the key or the ProductName value is missing.
             string productName = key.GetValue("ProductName").ToString();
+            key.Close();
             return productName;
         }
 
@@ -320,6 +326,7 @@ namespace iedigest
             {
                 ver = key.GetValue("Version").ToString();
             }
+            key.Close();
            return ver;
         }
 
@@ -347,9 +354,8 @@ namespace iedigest
         {
             Boolean Is64Bit = false;
 
-            // This reports the bitness of the current process, not the OS: a 32-bit build on
-            // 64-bit Windows returns false.
-            if (System.IntPtr.Size == 8) // 64 bit machine
+            // The bitness of the OS, so a 32-bit build on 64-bit Windows reports it as 64-bit.
+            if (Environment.Is64BitOperatingSystem) // 64 bit machine
             {
                 Is64Bit = true;
             }
@@ -631,6 +637,7 @@ namespace iedigest
                     {
                         // Older systems without the entry point yield an empty list rather than an
                         // error.
+                        CloseHandle(handle);
                         return moduleList;
                     }
 
@@ -664,6 +671,7 @@ namespace iedigest
                         }
                     }
                     moduleList.Sort();
+                    CloseHandle(handle);
                 }
             }
             catch (Exception) {}
@@ -839,9 +847,9 @@ namespace iedigest
                 {
                     flagDesc += "USER_SET,";
                 }
-                // Same trailing-comma removal; it throws when no listed discovery bit is set, so
-                // the fields after it are not filled in.
-                flagDesc = flagDesc.Remove(flagDesc.Length-1);
+                // Drops the trailing comma; where no listed discovery bit is set, flagDesc stays
+                // empty.
+                flagDesc = flagDesc.TrimEnd(',');
                 Globals.ProxyInformation.AutoProxyDiscoveryFlagsString = "0x" + Globals.ProxyInformation.AutoProxyDiscoveryFlags.ToString("X").PadLeft(2, '0') + " (" + flagDesc + ")";
 
                 currentPos += 4;
@@ -862,9 +870,9 @@ namespace iedigest
                 fTime.dwHighDateTime = BitConverter.ToInt32(tb, 4);
                 fTime.dwLowDateTime = BitConverter.ToInt32(tb, 0);
 
-                // The low part is a signed int and is sign-extended when added, so a low DWORD
-                // with its top bit set shifts the result by 2^32 ticks.
-                long ts = (((long)fTime.dwHighDateTime) << 32) + fTime.dwLowDateTime;
+                // The low part is taken unsigned, so a low DWORD with its top bit set is not
+                // sign-extended.
+                long ts = (((long)fTime.dwHighDateTime) << 32) + (uint)fTime.dwLowDateTime;
                 // FromFileTime converts 100-nanosecond ticks since 1601 (UTC) into local time.
                 DateTime dt = DateTime.FromFileTime(ts);
                 Globals.ProxyInformation.LastKnownDetectTime = dt.ToShortDateString() + " " + dt.ToLongTimeString();
@@ -873,7 +881,7 @@ namespace iedigest
             catch
             {
             }
- 
+            if (rk != null) rk.Close();
         }
  
         private string ByteArrayToString(byte[] arr)
@@ -932,6 +940,7 @@ namespace iedigest
             // A null Name asks only whether the key exists; "found" is returned in that case.
             if ((tmp != null) && (Name == null))
             {
+                tmp.Close();
                 return "found";
             }
 
@@ -950,6 +959,7 @@ namespace iedigest
             }
 
             // A key that does not exist has no value, whatever the Name.
+            if (tmp != null) tmp.Close();
             return (tmp != null) ? Name : null;
         }
     }

@@ -1,9 +1,9 @@
 /*
  * Stand-in for the Windows process and version API off Windows, built into libkernel32.so,
  * libpsapi.so and libversion.so so that Mono finds kernel32, psapi.dll and version.dll.
- * OpenProcess gives the process id as the handle; EnumProcessModules(Ex) and GetModuleFileNameEx
- * read /proc/<pid>/maps, one module per mapped file, whose handle is the start address of the
- * file's first mapping. The version functions find no version resource.
+ * OpenProcess gives the process id as the handle, which CloseHandle lets go; EnumProcessModules(Ex)
+ * and GetModuleFileNameEx read /proc/<pid>/maps, one module per mapped file, whose handle is the
+ * start address of the file's first mapping. The version functions find no version resource.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -18,6 +18,11 @@ void *OpenProcess(uint32_t access, BOOL inherit, uint32_t pid)
 	struct stat st;
 	snprintf(path, sizeof path, "/proc/%u", pid);
 	return stat(path, &st) == 0 ? (void *)(uintptr_t)pid : NULL;
+}
+
+BOOL CloseHandle(void *handle)
+{
+	return handle != NULL;
 }
 
 /* Calls found(start, file, context) once per mapped file, in address order; stops when it returns nonzero. */

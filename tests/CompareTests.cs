@@ -131,5 +131,27 @@ namespace iedigest.Tests
 				Directory.SetCurrentDirectory(current);
 			}
 		}
+
+		[Fact]
+		public void AnErrorInTheCompareEndsWithItsCause()
+		{
+			XmlDocument report2 = Start.Load(fixture.Report2);
+			XmlNode regDump = report2.SelectSingleNode("//RegDump");
+			regDump.ParentNode.RemoveChild(regDump);
+			string file = Path.Combine(fixture.Folder, "NoRegDump.XML");
+			report2.Save(file);
+			TextWriter saved = Console.Error;
+			StringWriter error = new StringWriter();
+			Console.SetError(error);
+			try
+			{
+				Assert.Equal(1, Program.Main(new[] { fixture.Report1, file }));
+			}
+			finally
+			{
+				Console.SetError(saved);
+			}
+			Assert.Contains("Cannot import a null node", error.ToString());
+		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
 using System.Xml;
 using iedigest;
@@ -116,30 +117,58 @@ namespace iedigest.Tests
 			Assert.Equal("not in use", Globals.ProxyInformation.Proxy);
 		}
 
-		[Fact]
-		public void AnAddOnRegisteredOnlyAsAnAssemblyIsNamedAfterIt()
+		/// <summary>
+		/// The add-ons, with one more registered by the given InProcServer32 value.
+		/// </summary>
+		private static XmlDocument AddOnsWith(string Clsid, string ValueName, string Value)
 		{
-			const string Clsid = "{0B7E1F52-6C3A-4F0D-9D21-8A4E5C7B3F60}";
-			const string Stats = @"Software\Microsoft\Windows\CurrentVersion\Ext\Stats\" + Clsid;
+			string Stats = @"Software\Microsoft\Windows\CurrentVersion\Ext\Stats\" + Clsid;
 			Registry.CurrentUser.CreateSubKey(Stats + @"\iexplore").Close();
 			using (RegistryKey server = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + Clsid + @"\InProcServer32"))
 			{
-				server.SetValue("Assembly", "Example.Control, Version=1.0.0.0, Culture=neutral");
+				server.SetValue(ValueName, Value);
 			}
 			try
 			{
 				XmlDocument doc = new XmlDocument();
 				doc.LoadXml("<Data><Add-Ons /></Data>");
 				DumpAddOns.CreateXML(doc);
-				XmlNode addOn = doc.SelectSingleNode("//Add-On[@Name='Example.Control']");
-				Assert.Equal("(Assembly - skipped)", addOn.Attributes["ModuleName"].Value);
-				Assert.Equal(new[] { "(Assembly - skipped)", "failed", "failed" }, Start.Values(addOn, "FileInformation/File/FileAttribute"));
-				Assert.Equal(new[] { "Accelerator Host", "Example Research Helper", "Example.Control" }, Start.Values(doc, "//Add-On/@Name"));
+				return doc;
 			}
 			finally
 			{
 				Registry.CurrentUser.DeleteSubKeyTree(Stats);
 				Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + Clsid);
+			}
+		}
+
+		[Fact]
+		public void AnAddOnRegisteredOnlyAsAnAssemblyIsNamedAfterIt()
+		{
+			XmlDocument doc = AddOnsWith("{0B7E1F52-6C3A-4F0D-9D21-8A4E5C7B3F60}", "Assembly", "Example.Control, Version=1.0.0.0, Culture=neutral");
+			XmlNode addOn = doc.SelectSingleNode("//Add-On[@Name='Example.Control']");
+			Assert.Equal("(Assembly - skipped)", addOn.Attributes["ModuleName"].Value);
+			Assert.Equal(new[] { "(Assembly - skipped)", "failed", "failed" }, Start.Values(addOn, "FileInformation/File/FileAttribute"));
+			Assert.Equal(new[] { "Accelerator Host", "Example Research Helper", "Example.Control" }, Start.Values(doc, "//Add-On/@Name"));
+		}
+
+		[Fact]
+		public void AnAddOnWhoseModuleHasNoVersionStringsIsListedWithEmptyOnes()
+		{
+			const string Clsid = "{5a1c2e3f-7b4d-4c6e-8f90-1a2b3c4d5e6f}";
+			string module = Path.GetTempFileName();
+			int osMajorVersion = Globals.OSMajorVersion;
+			try
+			{
+				// Before Vista the version is read through FileVersionInfo as well.
+				Globals.OSMajorVersion = 5;
+				XmlNode addOn = AddOnsWith(Clsid, "", module).SelectSingleNode("//Add-On[@AddOnGUID='" + Clsid + "']");
+				Assert.Equal(new[] { module, "", "" }, Start.Values(addOn, "FileInformation/File/FileAttribute"));
+			}
+			finally
+			{
+				Globals.OSMajorVersion = osMajorVersion;
+				File.Delete(module);
 			}
 		}
 	}
