@@ -137,10 +137,7 @@ namespace iedigest
                             if (subRegistryKey.GetValue(xmlChildNode.Attributes[0].Value) != null)
                             {
                                 #region Create Node
-                                // A multi-string value gives its strings joined by ";", a binary
-                                // value its bytes in hex.
-                                object xmlValue = subRegistryKey.GetValue(xmlChildNode.Attributes[0].Value);
-                                xmlValueData = (xmlValue is string[]) ? string.Join(";", (string[])xmlValue) : (xmlValue is byte[]) ? BitConverter.ToString((byte[])xmlValue).Replace("-", " ").ToLower() : xmlValue.ToString();
+                                xmlValueData = Globals.RegistryValueText(subRegistryKey.GetValue(xmlChildNode.Attributes[0].Value));
                                 xmlValueName = xmlChildNode.Attributes[0].Value.ToString();
                                 xmlDisplayName = xmlChildNode.Attributes[2].Value.ToString();
 

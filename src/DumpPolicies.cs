@@ -117,10 +117,7 @@ namespace iedigest
                             {
 
 
-                                // A multi-string value gives its strings joined by ";", a binary
-                                // value its bytes in hex.
-                                object Data = regKey.GetValue(regkeyValue.Attributes[0].Value);
-                                RegValue = (Data is string[]) ? string.Join(";", (string[])Data) : (Data is byte[]) ? BitConverter.ToString((byte[])Data).Replace("-", " ").ToLower() : Data.ToString();
+                                RegValue = Globals.RegistryValueText(regKey.GetValue(regkeyValue.Attributes[0].Value));
                                 RegValueName = regkeyValue.Attributes[0].Value.ToString();
                                 
                                 RegKey = regkeyValue.Attributes[2].Value.ToString();

@@ -91,6 +91,17 @@ namespace iedigest
 			}
 		}
 
+		/// <summary>
+		/// A registry value as text: a multi-string value gives its strings joined by ";", a binary
+		/// value its bytes in hex.
+		/// </summary>
+		public static string RegistryValueText(object Value)
+		{
+			if (Value is string[]) return string.Join(";", (string[])Value);
+			if (Value is byte[]) return BitConverter.ToString((byte[])Value).Replace("-", " ").ToLower();
+			return Value.ToString();
+		}
+
 		// http://www.w3.org/TR/xml/#charsets
 		public static Predicate<char> isValidXML = delegate(char value)
 		{
