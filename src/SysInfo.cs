@@ -301,9 +301,9 @@ namespace iedigest
         private string GetIEVersion()
         {
 
-            string iejuiceVersion = @"SOFTWARE\Microsoft\Internet Explorer";
+            string ieKeyPath = @"SOFTWARE\Microsoft\Internet Explorer";
 
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(iejuiceVersion);
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(ieKeyPath);
 
             String ver;
             // svcVersion is checked before Version because, when present, it holds the real
@@ -545,11 +545,11 @@ namespace iedigest
         }
 
         // check whether the company name starts with Microsoft
-        public static Boolean CheckFor3rdParty(String ProductName)
+        public static Boolean CheckFor3rdParty(String CompanyName)
         {
             Boolean res = true;
             // Throws on a null company name, which the caller turns into a "n/a" entry.
-            if (ProductName.StartsWith("Microsoft"))
+            if (CompanyName.StartsWith("Microsoft"))
             {
                 res = false;
             }
@@ -608,7 +608,7 @@ namespace iedigest
                 {
                     // first call for getting number of required modules
                     IntPtr[] lphModule = new IntPtr[0];
-                    int lpcbNeded = 0;
+                    int lpcbNeeded = 0;
                     try
                     {
                         if (OSVersion > 5)
@@ -616,20 +616,20 @@ namespace iedigest
                             // Called with a zero-length buffer to learn the needed byte count; the
                             // bytes are then divided by the pointer size to get the module count,
                             // for example 1600 / 8 = 200 handles.
-                            EnumProcessModulesEx(handle, lphModule, 0, out lpcbNeded, LIST_MODULES_ALL);
-                            lphModule = new IntPtr[lpcbNeded / IntPtr.Size];
+                            EnumProcessModulesEx(handle, lphModule, 0, out lpcbNeeded, LIST_MODULES_ALL);
+                            lphModule = new IntPtr[lpcbNeeded / IntPtr.Size];
 
                             // second call for getting module id's
-                            EnumProcessModulesEx(handle, lphModule, lphModule.Length * IntPtr.Size, out lpcbNeded, LIST_MODULES_ALL);
+                            EnumProcessModulesEx(handle, lphModule, lphModule.Length * IntPtr.Size, out lpcbNeeded, LIST_MODULES_ALL);
 
                         }
                         else // xp
                         {
-                            EnumProcessModules(handle, lphModule, 0, out lpcbNeded);
-                            lphModule = new IntPtr[lpcbNeded / IntPtr.Size];
+                            EnumProcessModules(handle, lphModule, 0, out lpcbNeeded);
+                            lphModule = new IntPtr[lpcbNeeded / IntPtr.Size];
 
                             // second call for getting module id's
-                            EnumProcessModules(handle, lphModule, lphModule.Length * IntPtr.Size, out lpcbNeded);
+                            EnumProcessModules(handle, lphModule, lphModule.Length * IntPtr.Size, out lpcbNeeded);
                         }
 
                     }
@@ -701,7 +701,7 @@ namespace iedigest
         {
             string reg_path = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections";
             string temp;
-            int lenght, currentPos;
+            int length, currentPos;
             string flagDesc = "";
 
             // setting up buffer 
@@ -767,11 +767,11 @@ namespace iedigest
                 Array.Reverse(buffer);
                 // Parsing the reversed hex text as an int gives the field length; a length whose
                 // high bit is set would parse as negative and make the array allocation throw.
-                lenght = int.Parse(BitConverter.ToString(buffer).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
-                byte[] tb = new byte[lenght];
+                length = int.Parse(BitConverter.ToString(buffer).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
+                byte[] tb = new byte[length];
                 // The proxy string begins right after the 16 fixed header bytes (three 4-byte
                 // fields plus this length).
-                Array.Copy(DefaultConnectionSettings, 16, tb, 0, lenght);
+                Array.Copy(DefaultConnectionSettings, 16, tb, 0, length);
                 if ((Globals.ProxyInformation.ProxyFlag & 2) == 2)
                 {
                     Globals.ProxyInformation.Proxy = ByteArrayToString(tb);
@@ -782,12 +782,12 @@ namespace iedigest
 	            }
 
                 // string
-                currentPos = lenght + 16;
+                currentPos = length + 16;
                 Array.Copy(DefaultConnectionSettings, currentPos, buffer, 0, 4);
                 Array.Reverse(buffer);
-                lenght = int.Parse(BitConverter.ToString(buffer).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
-                tb = new byte[lenght];
-                Array.Copy(DefaultConnectionSettings, (currentPos + 4), tb, 0, lenght);
+                length = int.Parse(BitConverter.ToString(buffer).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
+                tb = new byte[length];
+                Array.Copy(DefaultConnectionSettings, (currentPos + 4), tb, 0, length);
 
                 if ((Globals.ProxyInformation.ProxyFlag & 2) == 2)
                 {
@@ -798,12 +798,12 @@ namespace iedigest
                     Globals.ProxyInformation.ProxyBypass = "not in use";
                 }
                 // string             length-29
-                currentPos = currentPos + lenght + 4;
+                currentPos = currentPos + length + 4;
                 Array.Copy(DefaultConnectionSettings, currentPos, buffer, 0, 4);
                 Array.Reverse(buffer);
-                lenght = int.Parse(BitConverter.ToString(buffer).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
-                tb = new byte[lenght];
-                Array.Copy(DefaultConnectionSettings, (currentPos + 4), tb, 0, lenght);
+                length = int.Parse(BitConverter.ToString(buffer).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
+                tb = new byte[length];
+                Array.Copy(DefaultConnectionSettings, (currentPos + 4), tb, 0, length);
 
                 if ((Globals.ProxyInformation.ProxyFlag & 4) == 4)
                 {
@@ -814,7 +814,7 @@ namespace iedigest
                     Globals.ProxyInformation.AutoConfigUrl = "not in use";
                 }
 
-                currentPos = currentPos + lenght + 4;
+                currentPos = currentPos + length + 4;
                 Array.Copy(DefaultConnectionSettings, currentPos, buffer, 0, 4);
                 // Like the proxy flag, this is read in native little-endian order without
                 // reversing.
@@ -855,12 +855,12 @@ namespace iedigest
                 currentPos += 4;
                 Array.Copy(DefaultConnectionSettings, currentPos, buffer, 0, 4);
                 Array.Reverse(buffer);
-                lenght = int.Parse(BitConverter.ToString(buffer).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
-                tb = new byte[lenght];
-                Array.Copy(DefaultConnectionSettings, (currentPos + 4), tb, 0, lenght);
+                length = int.Parse(BitConverter.ToString(buffer).Replace("-", ""), System.Globalization.NumberStyles.HexNumber);
+                tb = new byte[length];
+                Array.Copy(DefaultConnectionSettings, (currentPos + 4), tb, 0, length);
                 Globals.ProxyInformation.LastKnownGoodAutoConfigUrl = ByteArrayToString(tb);
 
-                currentPos = currentPos + lenght + 4;
+                currentPos = currentPos + length + 4;
                 // The detect time is an 8-byte FILETIME stored low DWORD first, then high DWORD.
                 tb = new byte[8];
                 Array.Copy(DefaultConnectionSettings, currentPos, tb, 0, 8);
