@@ -84,20 +84,20 @@ namespace iedigest
         /*
          * Constructor with ProgressBar
          * */
-        public Compare(ProgressBar ProgressBarObject, BackgroundWorker ThreadObject)
+        public Compare(ProgressBar ProgressBarObject, BackgroundWorker Worker)
 		{
 			// The worker is kept in a static field, so the instance created last replaces it for
 			// every Compare object.
-			CompareThread = ThreadObject;
+			CompareThread = Worker;
 			MyProgressBar = ProgressBarObject;
 			ShowProgressBar = true;
 		}
 		/*
 		 * Overloaded constructor with out a progress bar.
 		 * */
-        public Compare(BackgroundWorker ThreadObject)
+        public Compare(BackgroundWorker Worker)
 		{
-			CompareThread = ThreadObject;
+			CompareThread = Worker;
 			ShowProgressBar = false;
 		}
 		/// <summary>
@@ -211,7 +211,7 @@ namespace iedigest
 		
 			int NodeCount=0;
 			string ResourceName;
-            Stream ResourceSteam;
+            Stream ResourceStream;
 			foreach (CompareDataCollectorObject DataCollectorObject in DataCollectorList) 
 			{
 				NodeCount+=MyThreadObject.Ref1.SelectNodes(DataCollectorObject.Node).Count;
@@ -232,11 +232,11 @@ namespace iedigest
 			 * Step 1: Load in diff XML
 			 * */
             ResourceName = "iedigest.Resources.difference.xml";
-            ResourceSteam = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName);
+            ResourceStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName);
 
 
-            XmlCmpOutput.Load(ResourceSteam); //XML for the compare results/xml
-            ResourceSteam.Close();
+            XmlCmpOutput.Load(ResourceStream); //XML for the compare results/xml
+            ResourceStream.Close();
 			/*
 			 *  Add DatacollectorTag
 			 * */
@@ -426,17 +426,17 @@ namespace iedigest
                 return;
 			}
 			ResourceName = "iedigest.Resources.iedigestdf.xslt";
-			ResourceSteam = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName);
+			ResourceStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName);
 			// The stylesheet is copied in 4 KB chunks into the same folder as the report, so the
 			// report can be found when it is opened.
 			Stream XSLWriter = new FileStream(Path + "iedigestdf.xslt", FileMode.Create);
 			byte[] byteinfo = new byte[4096];
 			int readCount;
 			try {
-				while (( readCount = ResourceSteam.Read(byteinfo, 0, byteinfo.Length)) > 0) {
+				while (( readCount = ResourceStream.Read(byteinfo, 0, byteinfo.Length)) > 0) {
 					XSLWriter.Write(byteinfo,0,readCount);
 				}
-			} finally { XSLWriter.Close(); ResourceSteam.Close();}
+			} finally { XSLWriter.Close(); ResourceStream.Close();}
             //Create xslt file
             e.Result = true;
 		}
