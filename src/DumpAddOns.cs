@@ -23,9 +23,9 @@ namespace iedigest
         private static ArrayList KeyList = new ArrayList();
         private const string XMLKeyFile = "AddOnsKeys.xml";
 
-        private static void CreateAddOnsList(string Path)
+        private static void CreateAddOnsList(string ResourceName)
         {
-            Stream xmlResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(Path);
+            Stream xmlResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName);
             // KeyList is static and cleared on each load, so repeated runs do not build up
             // duplicate keys.
             KeyList.Clear();
@@ -45,11 +45,11 @@ namespace iedigest
         public static void CreateXML(XmlDocument MainXmlDoc)
         {
             
-            XmlNode XMLTemp, XMLFileInfo, XMLFileData, XMLFileAttribute;
+            XmlNode XMLAddOn, XMLFileInfo, XMLFileData, XMLFileAttribute;
             XmlNode XMLAddOns = MainXmlDoc.SelectSingleNode("//Add-Ons");
-            RegistryKey AddOnClassKey, MainDLL, MainDLL64, LocalServerDLL;
+            RegistryKey AddOnClassKey, MainDLL, AddOnClassKeyWow64, LocalServerDLL;
 
-            ArrayList TempList = new ArrayList();
+            ArrayList AddOnNames = new ArrayList();
         
 
             CreateAddOnsList("iedigest.Resources.AddOnsKeys.xml");
@@ -97,27 +97,27 @@ namespace iedigest
                             // On a 64-bit system the 32-bit registration is also looked up, so a
                             // class registered only in Wow6432Node is still listed.
                             if(Globals.Is64Bit) {
-                                MainDLL64 = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"Wow6432Node\CLSID\" + CurAddonClsid);
+                                AddOnClassKeyWow64 = Globals.CreateBaseKey("HKEY_CLASSES_ROOT", @"Wow6432Node\CLSID\" + CurAddonClsid);
                             } else {
-                                MainDLL64 = null;
+                                AddOnClassKeyWow64 = null;
                             }
-                            if (AddOnClassKey != null || MainDLL64 != null)
+                            if (AddOnClassKey != null || AddOnClassKeyWow64 != null)
                             {
 
                                 //We found the AddOn we were looking for
-                                XMLTemp = XMLAddOns.AppendChild(MainXmlDoc.CreateElement("Add-On"));
-                                XMLFileInfo = XMLTemp.AppendChild(MainXmlDoc.CreateElement("FileInformation"));
-                                XMLTemp.Attributes.Append(MainXmlDoc.CreateAttribute("AddOnGUID")).InnerText = CurAddonClsid; 
+                                XMLAddOn = XMLAddOns.AppendChild(MainXmlDoc.CreateElement("Add-On"));
+                                XMLFileInfo = XMLAddOn.AppendChild(MainXmlDoc.CreateElement("FileInformation"));
+                                XMLAddOn.Attributes.Append(MainXmlDoc.CreateAttribute("AddOnGUID")).InnerText = CurAddonClsid; 
                                 
                                 //Get AddOn Name, file name and version
-                                if (AddOnClassKey == null) { AddOnClassKey = MainDLL64; } 
+                                if (AddOnClassKey == null) { AddOnClassKey = AddOnClassKeyWow64; } 
                                 if (AddOnClassKey.GetValue("") != null) {
                                     AddOnName = AddOnClassKey.GetValue("").ToString();
                                 }
-                                else if (MainDLL64 != null) {
-                                    if (MainDLL64.GetValue("") != null)
+                                else if (AddOnClassKeyWow64 != null) {
+                                    if (AddOnClassKeyWow64.GetValue("") != null)
                                     {
-                                        AddOnName = MainDLL64.GetValue("").ToString();
+                                        AddOnName = AddOnClassKeyWow64.GetValue("").ToString();
                                     }
                                 }
 
@@ -157,14 +157,10 @@ namespace iedigest
 
                                             string FullName;
                                             FullName = MainDLL.GetValue("Assembly").ToString();
-                                            string GetName;
                                             // Keeps the text before the first comma of the
                                             // assembly's full name, or the whole value where it
                                             // has no comma.
-                                            GetName = (FullName.IndexOf(',') < 0) ? FullName : FullName.Substring(0, FullName.IndexOf(','));
-                                            
-
-                                            AddOnName = GetName;
+                                            AddOnName = (FullName.IndexOf(',') < 0) ? FullName : FullName.Substring(0, FullName.IndexOf(','));
                                             FilePath = "(Assembly - skipped)";
                                         }
                                     }
@@ -179,11 +175,11 @@ namespace iedigest
                                 AddOnName = new string(Array.FindAll<char>(AddOnName.ToCharArray(), Globals.isValidXML));
                                 
                                 //add addon name, and ModuleName
-                                XMLTemp.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = AddOnName;
+                                XMLAddOn.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = AddOnName;
                                 // The name is collected for sorting afterwards; the order relies
                                 // on Name holding this same filtered value.
-                                TempList.Add(AddOnName);
-                                XMLTemp.Attributes.Append(MainXmlDoc.CreateAttribute("ModuleName")).InnerText = Path.GetFileName(FilePath);
+                                AddOnNames.Add(AddOnName);
+                                XMLAddOn.Attributes.Append(MainXmlDoc.CreateAttribute("ModuleName")).InnerText = Path.GetFileName(FilePath);
 
                                 //add file information
                                 XMLFileData = XMLFileInfo.AppendChild(MainXmlDoc.CreateElement("File"));
@@ -251,10 +247,10 @@ namespace iedigest
                                     ;
                                 }
 
-                                XMLTemp.Attributes.Append(MainXmlDoc.CreateAttribute("isMicrosoft")).InnerText = isMicrosoft;
+                                XMLAddOn.Attributes.Append(MainXmlDoc.CreateAttribute("isMicrosoft")).InnerText = isMicrosoft;
                                 if (MainDLL != null) MainDLL.Close();
                                 AddOnClassKey.Close();
-                                if (MainDLL64 != null) MainDLL64.Close();
+                                if (AddOnClassKeyWow64 != null) AddOnClassKeyWow64.Close();
                             }
 
                         }
@@ -265,13 +261,13 @@ namespace iedigest
 
 
             // Sort the AddOns Into Alphabetical Order
-            TempList.Sort();
+            AddOnNames.Sort();
 
             // Each clone is appended at the end and the original removed, in sorted order, which
             // reorders the children alphabetically. With duplicate names, the same first match is
             // moved repeatedly, which still leaves the set correctly sorted. OldNode is never
             // null, because every name in the list was written to a node.
-            foreach(string curAddon in TempList){
+            foreach(string curAddon in AddOnNames){
                 XmlNode OldNode = null;
                 foreach (XmlNode candidate in XMLAddOns.SelectNodes("Add-On"))
                 {

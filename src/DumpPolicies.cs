@@ -32,11 +32,11 @@ namespace iedigest
         public static void CreateXML(XmlDocument MainXmlDoc)
         {
             XmlNode XMLPolicies;
-            ArrayList TempList = new ArrayList();
+            ArrayList DisplayNames = new ArrayList();
             bool isIE = false;
             string FoundPolicyKey = "";
             string SourceKey;
-            string RegKey;
+            string DisplayName;
             string RegValueName;
             string RegValue;
             string Group;
@@ -75,7 +75,7 @@ namespace iedigest
                     // Removes the hive prefix up to and including the first backslash.
                     SourceKey = SourceKey.Remove(0, SourceKey.IndexOf(@"\") + 1);
 
-                    isIE = (SourceKey.Contains("Internet Explorer") || SourceKey.Contains("Internet Settings")) ? true : false;
+                    isIE = SourceKey.Contains("Internet Explorer") || SourceKey.Contains("Internet Settings");
 
                     RegistryKey regKey = null;
 
@@ -110,7 +110,7 @@ namespace iedigest
                             // Each value node's attribute order is relied on: 0 the value name, 1
                             // the group, 2 the display name. Group "0" means the value is
                             // excluded.
-                            Group = regkeyValue.Attributes[1].Value.ToString();
+                            Group = regkeyValue.Attributes[1].Value;
                             // check that this value should be included
                             // if so get the value and add to XML Attributes
                             if (Group != "0" && regKey.GetValue(regkeyValue.Attributes[0].Value) != null)
@@ -118,24 +118,24 @@ namespace iedigest
 
 
                                 RegValue = Globals.RegistryValueText(regKey.GetValue(regkeyValue.Attributes[0].Value));
-                                RegValueName = regkeyValue.Attributes[0].Value.ToString();
+                                RegValueName = regkeyValue.Attributes[0].Value;
                                 
-                                RegKey = regkeyValue.Attributes[2].Value.ToString();
+                                DisplayName = regkeyValue.Attributes[2].Value;
                                 //populate XML into MAIN DOC
-                                XmlNode XMLTemp2 = XMLPolicies.AppendChild(MainXmlDoc.CreateElement("Policy"));
-                                XMLTemp2.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = Group;
-                                XMLTemp2.Attributes.Append(MainXmlDoc.CreateAttribute("DisplayName")).InnerText = RegKey;
-                                XMLTemp2.Attributes.Append(MainXmlDoc.CreateAttribute("RegistryKey")).InnerText = FoundPolicyKey + @"\" + SourceKey;
-                                XMLTemp2.Attributes.Append(MainXmlDoc.CreateAttribute("RegValueName")).InnerText = RegValueName;
-                                XMLTemp2.Attributes.Append(MainXmlDoc.CreateAttribute("isIE")).InnerText = isIE.ToString();
+                                XmlNode XMLPolicy = XMLPolicies.AppendChild(MainXmlDoc.CreateElement("Policy"));
+                                XMLPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = Group;
+                                XMLPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("DisplayName")).InnerText = DisplayName;
+                                XMLPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("RegistryKey")).InnerText = FoundPolicyKey + @"\" + SourceKey;
+                                XMLPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("RegValueName")).InnerText = RegValueName;
+                                XMLPolicy.Attributes.Append(MainXmlDoc.CreateAttribute("isIE")).InnerText = isIE.ToString();
 
-                                XmlNode XMLProperty = XMLTemp2.AppendChild(MainXmlDoc.CreateElement("PolicyAttribute"));
+                                XmlNode XMLProperty = XMLPolicy.AppendChild(MainXmlDoc.CreateElement("PolicyAttribute"));
                                 XMLProperty.Attributes.Append(MainXmlDoc.CreateAttribute("Name")).InnerText = "RegValue";
                                 XMLProperty.InnerText = RegValue;
 
                                 // Sorting is done by display name; duplicate display names are
                                 // handled like duplicates in the add-on sort.
-                                TempList.Add(RegKey);
+                                DisplayNames.Add(DisplayName);
                             }
                         }
                         regKey.Close();
@@ -144,9 +144,9 @@ namespace iedigest
             }
 
             // Sort the policies by alphabetical order
-            TempList.Sort();
+            DisplayNames.Sort();
 
-            foreach (string curPolicy in TempList)
+            foreach (string curPolicy in DisplayNames)
             {
                 XmlNode OldNode = null;
                 foreach (XmlNode candidate in XMLPolicies.SelectNodes("Policy"))
