@@ -125,7 +125,7 @@ namespace iedigest
                         {
                             // Each value entry is read by attribute position: 0 is the value name,
                             // 1 the policy ID, 2 the display name.
-                            xmlPolicyID = xmlChildNode.Attributes[1].Value.ToString();
+                            xmlPolicyID = xmlChildNode.Attributes[1].Value;
                             // A PolicyID of "0" ends the scan of this key's remaining values, not
                             // just the current one.
                             if (xmlPolicyID == "0")
@@ -138,8 +138,8 @@ namespace iedigest
                             {
                                 #region Create Node
                                 xmlValueData = Globals.RegistryValueText(subRegistryKey.GetValue(xmlChildNode.Attributes[0].Value));
-                                xmlValueName = xmlChildNode.Attributes[0].Value.ToString();
-                                xmlDisplayName = xmlChildNode.Attributes[2].Value.ToString();
+                                xmlValueName = xmlChildNode.Attributes[0].Value;
+                                xmlDisplayName = xmlChildNode.Attributes[2].Value;
 
                                 // Each found value gets its own RegKey element, so a key with
                                 // several found values appears once per value.

@@ -283,32 +283,32 @@ namespace iedigest
             }
 
             XmlNode curNode;
-            foreach (DumpSysInfo.FileInformation cursInfo in fileInfo)
+            foreach (DumpSysInfo.FileInformation curInfo in fileInfo)
             {
                 curNode = XMLFileInformation.AppendChild(XmlDoc.CreateElement("File"));
-                curNode.Attributes.Append(XmlDoc.CreateAttribute("Name")).InnerText = cursInfo.FileName;
+                curNode.Attributes.Append(XmlDoc.CreateAttribute("Name")).InnerText = curInfo.FileName;
                 // isMicrosoft is the inverse of Is3rdParty.
-                curNode.Attributes.Append(XmlDoc.CreateAttribute("isMicrosoft")).InnerText = (cursInfo.Is3rdParty == true) ? "false" : "true";
+                curNode.Attributes.Append(XmlDoc.CreateAttribute("isMicrosoft")).InnerText = (curInfo.Is3rdParty == true) ? "false" : "true";
 
                 XmlNode XMLProperty = curNode.AppendChild(XmlDoc.CreateElement("FileAttribute"));
                 XMLProperty.Attributes.Append(XmlDoc.CreateAttribute("Name")).InnerText = "FileLength";
-                XMLProperty.InnerText = cursInfo.FileLength;
+                XMLProperty.InnerText = curInfo.FileLength;
 
                 XmlNode XMLProperty1 = curNode.AppendChild(XmlDoc.CreateElement("FileAttribute"));
                 XMLProperty1.Attributes.Append(XmlDoc.CreateAttribute("Name")).InnerText = "FileName";
-                XMLProperty1.InnerText = cursInfo.FileName;
+                XMLProperty1.InnerText = curInfo.FileName;
 
                 XmlNode XMLProperty2 = curNode.AppendChild(XmlDoc.CreateElement("FileAttribute"));
                 XMLProperty2.Attributes.Append(XmlDoc.CreateAttribute("Name")).InnerText = "FileVersion";
-                XMLProperty2.InnerText = cursInfo.FileVersion;
+                XMLProperty2.InnerText = curInfo.FileVersion;
 
                 XmlNode XMLProperty3 = curNode.AppendChild(XmlDoc.CreateElement("FileAttribute"));
                 XMLProperty3.Attributes.Append(XmlDoc.CreateAttribute("Name")).InnerText = "FileDescription";
-                XMLProperty3.InnerText = cursInfo.FileDescription;
+                XMLProperty3.InnerText = curInfo.FileDescription;
 
                 XmlNode XMLProperty4 = curNode.AppendChild(XmlDoc.CreateElement("FileAttribute"));
                 XMLProperty4.Attributes.Append(XmlDoc.CreateAttribute("Name")).InnerText = "ProductName";
-                XMLProperty4.InnerText = cursInfo.ProductName;
+                XMLProperty4.InnerText = curInfo.ProductName;
 
             }
             return;
@@ -458,7 +458,7 @@ namespace iedigest
             RegKeyNode = XMLRegDump.AppendChild(XmlDoc.CreateElement("RegKey"));
             RegKeyNode.Attributes.Append(XmlDoc.CreateAttribute("Name")).InnerText = RegBaseKey + "\\" + RegKey;
             byte[] ByteValue;
-            int longValue;
+            int dwordValue;
             // The key is opened again here; KeyDump has already confirmed that it opens.
             RegistryKey curKey = Globals.CreateBaseKey(RegBaseKey, RegKey);
             string[] valuenames = curKey.GetValueNames();
@@ -466,14 +466,13 @@ namespace iedigest
             for (int i = 0; i < valuenames.Length; i++)
             {
 
-                RegistryName = valuenames[i].ToString();
+                RegistryName = valuenames[i];
 
                 // An empty value name is the key's default value, shown as "(Default)".
                 if (RegistryName == "") { RegistryName = "(Default)"; }
 
 
-                RegistryValueKind kind1 = curKey.GetValueKind(valuenames[i]);
-                RegistryType = kind1.ToString();
+                RegistryType = curKey.GetValueKind(valuenames[i]).ToString();
 
                 try
                 {
@@ -520,8 +519,8 @@ namespace iedigest
                         // For DWord, ToString produced a signed decimal, which converts back
                         // without loss. For example -1 gives "ffffffff", and 255 gives "000000ff"
                         // after padding.
-                        longValue = System.Convert.ToInt32(RegistryValue);
-                        RegistryValue = longValue.ToString("x");
+                        dwordValue = System.Convert.ToInt32(RegistryValue);
+                        RegistryValue = dwordValue.ToString("x");
                         RegistryValue = RegistryValue.PadLeft(8, '0');
                         break;
                     case "MultiString":
@@ -531,7 +530,7 @@ namespace iedigest
                         foreach (String curVal in strings)
                         {
                             // Each entry ends with ";", so {"a","b"} becomes "a;b;".
-                            RegistryValue = RegistryValue + curVal.ToString() + ";";
+                            RegistryValue = RegistryValue + curVal + ";";
                         }
                         RegistryValue = new string(Array.FindAll<char>(RegistryValue.ToCharArray(), isValid));
                         break;

@@ -99,9 +99,6 @@ namespace iedigest
             // include nor exclude are dropped.
             foreach (XmlNode XReg in XFragments.SelectNodes("//key"))
             {
-                // This value is never used. The list entries below are built again from the same
-                // two parts.
-                Globals.RegistryKeyStruct RegistryKey = new Globals.RegistryKeyStruct(XReg.ParentNode.Name, XReg.InnerText);
                 switch (XReg.ParentNode.ParentNode.Name)
                 {
                     case "include":
@@ -201,7 +198,7 @@ namespace iedigest
 			string[] ValueNames = OpenedKey.GetValueNames();
 			for (int i = 0; i < ValueNames.Length; i++)
 			{
-				ValueName = ValueNames[i].ToString();
+				ValueName = ValueNames[i];
 				// The unnamed default value is written as @ and is never put in quotes (see the
 				// check before the append below).
 				if (ValueName == "") ValueName = "@";
